@@ -1,0 +1,7 @@
+using CommunityToolkit.Mvvm.ComponentModel;
+
+namespace IxdeRex.Desktop.ViewModels;
+
+public class ViewModelBase : ObservableObject
+{
+}
