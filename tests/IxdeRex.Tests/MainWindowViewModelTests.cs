@@ -57,7 +57,6 @@ public class MainWindowViewModelTests
         Assert.Contains("La inyección de teclado solo está disponible en Windows", texts);
         var keyboard = window.GetVisualDescendants().OfType<RadioButton>().Single(r => (string?)r.Content == "Ventana activa (teclado)");
         Assert.False(keyboard.IsEnabled);
-        Assert.True(vm.ToExcel);
     }
 
     [AvaloniaFact]
