@@ -127,6 +127,8 @@ public class MainWindowViewModelTests
 
         await _vm.StartCommand.ExecuteAsync(null);
         await Scan("A|1\nB|2\n", 2);
+        _vm.ToExcel = false;
+        await Scan("K|9\n", 3);
         _vm.ExportExcelCommand.Execute(null);
 
         var path = Assert.Single(Directory.GetFiles(_folder));

@@ -91,8 +91,8 @@ public partial class MainWindowViewModel : ViewModelBase
         var rec = new ScanRecord(codigo, desc, DateTime.Now);
         Scans.Insert(0, rec); // más reciente arriba
 
-        _excel.Append(rec);
-        if (AutoSaveExcel && !_excel.TryAutoSave())
+        if (ToExcel) _excel.Append(rec);
+        if (ToExcel && AutoSaveExcel && !_excel.TryAutoSave())
             AppendLog("Excel está abierto: las filas nuevas se guardarán al cerrarlo.");
 
         if (ToSoftware && _keyboard.IsSupported)
