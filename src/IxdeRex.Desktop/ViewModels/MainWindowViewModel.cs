@@ -87,8 +87,8 @@ public partial class MainWindowViewModel : ViewModelBase
 
     private void HandleLine(string line)
     {
-        var (codigo, desc) = BarcodeLineParser.Parse(line);
-        var rec = new ScanRecord(codigo, desc, DateTime.Now);
+        var (codigo, cantidad) = BarcodeLineParser.Parse(line);
+        var rec = new ScanRecord(codigo, cantidad, DateTime.Now);
         Scans.Insert(0, rec); // más reciente arriba
 
         if (ToExcel) _excel.Append(rec);
