@@ -51,7 +51,7 @@ public partial class MainWindowViewModel : ViewModelBase
         // Sin injector (Linux): por defecto solo a Excel
         if (!_keyboard.IsSupported) { _toSoftware = false; _toExcel = true; }
 
-        _server.Log += s => Dispatcher.UIThread.Post(() => { AppendLog(s); });
+        _server.Log += s => Dispatcher.UIThread.Post(() => AppendLog(s));
         _server.LineReceived += s => Dispatcher.UIThread.Post(() => HandleLine(s));
 
         // --- Licencia ---
